@@ -92,10 +92,10 @@ namespace SpiderSync
 
         public static string GetRelativePath(string path, string root)
         {
-            // Assumes path continues with a separator right after root; the +1 skips it, so a path
-            // equal to root would throw rather than return empty.
+            // Assumes path continues with a separator right after root; the +1 skips it, and a path
+            // equal to root gives the empty relative path.
             if (path.StartsWith(root))
-                return path.Substring(root.Length + 1);
+                return path == root ? "" : path.Substring(root.Length + 1);
             return null;
         }
 

@@ -86,6 +86,20 @@ namespace SpiderSync.Tests
             Assert.False(Directory.Exists(run["dst/cache1"]));
         }
 
+        [Fact]
+        public void RecoveryMirrorsClosestExistingAncestor()
+        {
+            using var run = new ProgramRun();
+            Directory.CreateDirectory(run["src/sub"]);
+            File.WriteAllText(run["src/sub/two.txt"], "two");
+            run.Start("/v", "/d", "100", "src", "dst");
+            ProgramRun.WaitFor(() => File.Exists(run["dst/sub/two.txt"]));
+
+            Directory.Delete(run["dst/sub"], recursive: true);
+            ProgramRun.WaitFor(() => File.Exists(run["dst/sub/two.txt"]), () => File.WriteAllText(run["src/sub/two.txt"], "more"));
+            Assert.Equal("more", File.ReadAllText(run["dst/sub/two.txt"]));
+        }
+
         [Theory]
         [InlineData(unchecked((int)0x80070020), true)]
         [InlineData(unchecked((int)0x80070021), true)]

@@ -100,6 +100,7 @@ namespace SpiderSync.Tests
 
         [Theory]
         [InlineData("dst/sub/a", "dst", "sub/a")]
+        [InlineData("dst", "dst", "")]
         [InlineData("other/a", "dst", null)]
         public void RelativePathIsBelowRoot(string path, string root, string expected)
         {
