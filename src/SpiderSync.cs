@@ -102,7 +102,7 @@ namespace SpiderSync
         private void CheckProperties()
         {
             if (SourceDir == null)
-                throw new Exception("Source directory specified.");
+                throw new Exception("No source directory specified.");
 
             if (DestinationDir == null)
                 throw new Exception("No destination directory specified.");

@@ -22,6 +22,7 @@ namespace SpiderSync.Tests
         [Theory]
         [InlineData("Invalid command line argument: /x", true, "/x", "src", "dst")]
         [InlineData("No destination directory specified.", false, "src")]
+        [InlineData("No source directory specified.", false)]
         public void ArgumentErrorsPrintTheirMessageAndCopyNothing(string message, bool showsHelp, params string[] args)
         {
             using var run = new ProgramRun();
