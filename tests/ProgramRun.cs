@@ -38,9 +38,9 @@ namespace SpiderSync.Tests
 
         public void Start(params string[] args)
         {
-            var stubs = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(stubs, "stubs", "robocopy")))
-                stubs = Path.GetDirectoryName(stubs.TrimEnd(Path.DirectorySeparatorChar));
+            var repo = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "stubs", "robocopy")))
+                repo = Path.GetDirectoryName(repo.TrimEnd(Path.DirectorySeparatorChar));
 
             var info = _process.StartInfo;
             info.FileName = "dotnet";
@@ -48,7 +48,7 @@ namespace SpiderSync.Tests
             foreach (var arg in args)
                 info.ArgumentList.Add(arg);
             info.WorkingDirectory = Folder;
-            info.Environment["PATH"] = Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.Environment["PATH"] = Path.Combine(repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
             info.RedirectStandardError = true;
@@ -87,7 +87,8 @@ namespace SpiderSync.Tests
 
         public void Dispose()
         {
-            try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+            _process.Kill(entireProcessTree: true);
+            _process.WaitForExit();
             _process.Dispose();
             Directory.Delete(Folder, recursive: true);
         }
