@@ -140,12 +140,12 @@ namespace SpiderSync
         }
 
         /// <summary>
-        /// All patterns are joined into one alternation and the match is unanchored, so a pattern
-        /// hits anywhere inside the relative path.
+        /// All patterns are escaped and joined into one alternation and the match is unanchored, so a
+        /// pattern hits anywhere inside the relative path; * stops at either path separator.
         /// </summary>
         static Regex WildcardsToRegex(List<string> wildcards)
         {
-            return new Regex("(" + String.Join("|", wildcards).Replace("?", ".").Replace("*", @"[^/]*") + ")");
+            return new Regex("(" + String.Join("|", wildcards.ConvertAll(Regex.Escape)).Replace(@"\?", ".").Replace(@"\*", @"[^/\\]*") + ")");
         }
 
     }

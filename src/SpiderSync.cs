@@ -218,8 +218,10 @@ namespace SpiderSync
                 {
                     // wait for changed to queue
                     Monitor.Enter(l = _queue, ref lockTaken);
-                    // Wait releases the lock until ChangeHandler pulses.
-                    Monitor.Wait(_queue);
+                    // Wait releases the lock until ChangeHandler pulses; a change queued while the
+                    // loop drained is taken without waiting.
+                    if (_queue.Count == 0)
+                        Monitor.Wait(_queue);
                 }
                 finally
                 {

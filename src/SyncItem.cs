@@ -66,14 +66,13 @@ namespace SpiderSync
         }
 
         /// <summary>
-        /// Equality compares hash codes only, so different items with colliding hashes count as
-        /// equal and may be merged away.
+        /// Items are equal when action and both paths are the same.
         /// </summary>
         public override bool Equals(object obj)
         {
             var item = obj as SyncItem;
             if (item == null) return false;
-            else return this.GetHashCode() == obj.GetHashCode();
+            else return action == item.action && path == item.path && newPath == item.newPath;
         }
 
         public override int GetHashCode()

@@ -77,11 +77,13 @@ namespace SpiderSync.Tests
             using var run = new ProgramRun();
             run.Start("/d", "100", "/s", "/exclude", "*.tmp", "/exclude", "cache?", "src", "dst");
 
-            ProgramRun.WaitFor(() => File.Exists(run["dst/a.txt"]), () =>
+            ProgramRun.WaitFor(() => File.Exists(run["dst/a.txt"]) && File.Exists(run["dst/a_tmp.txt"]), () =>
             {
                 File.WriteAllText(run["src/a.tmp"], "tmp");
                 Directory.CreateDirectory(run["src/cache1"]);
                 File.WriteAllText(run["src/a.txt"], "a");
+                // The dot in *.tmp is literal.
+                File.WriteAllText(run["src/a_tmp.txt"], "a");
             });
             Assert.False(File.Exists(run["dst/a.tmp"]));
             Assert.False(Directory.Exists(run["dst/cache1"]));
