@@ -77,7 +77,7 @@ namespace SpiderSync
                             if (!string.IsNullOrWhiteSpace(args[++i]))
                             {
                                 excludeTemp.Add(args[i]);
-                            };
+                            }
 
                             break;
 

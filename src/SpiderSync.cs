@@ -93,7 +93,7 @@ namespace SpiderSync
             _syncThread.Start();
             // Handlers attach before EnableRaisingEvents turns the watcher on, so no early event
             // is missed by the queue.
-            InitalizeWatcher();
+            InitializeWatcher();
 
 
            _watcher.EnableRaisingEvents = true;
@@ -121,8 +121,8 @@ namespace SpiderSync
         }
 
         // FileSystemWatcher setup
-        // Initalize source folder watcher, which pushes events into the queue
-        private void InitalizeWatcher()
+        // Initialize source folder watcher, which pushes events into the queue
+        private void InitializeWatcher()
         {
             
             _watcher.IncludeSubdirectories = true;
@@ -170,12 +170,12 @@ namespace SpiderSync
         {
             var path = "";
             // Test for renamed event
-            var renamedEvErgs = eventArgs as RenamedEventArgs;
+            var renamedEventArgs = eventArgs as RenamedEventArgs;
 
-            if (renamedEvErgs != null)
+            if (renamedEventArgs != null)
             {
                 // For renames only the new name is tested against the patterns.
-                path = renamedEvErgs.Name;
+                path = renamedEventArgs.Name;
             } 
             else
             {
