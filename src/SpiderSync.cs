@@ -142,21 +142,13 @@ namespace SpiderSync
             if (!IsEventPathExcluded(eventArgs))    
             {
 
-                bool lockTaken = false;
-                SyncQueue l = _queue;
-                try
-                {                                                       
+                lock (_queue)
+                {
                     // exclusively locking queue to prevent inconsistency
-                    Monitor.Enter(l = _queue, ref lockTaken);
                     _queue.Add(SyncItem.FromFilesystemEvent(eventArgs));
                     // Pulse wakes the sync thread only if it is already waiting; an event arriving
                     // while it drains is still picked up by the drain loop.
                     Monitor.Pulse(_queue);
-                }
-                finally
-                {
-                    if (lockTaken)
-                        Monitor.Exit(l);
                 }
             }
            
@@ -212,21 +204,13 @@ namespace SpiderSync
                 Output.ShowIdle();
 
                 //lock sync queue
-                bool lockTaken = false;
-                SyncQueue l = _queue;
-                try
+                lock (_queue)
                 {
                     // wait for changed to queue
-                    Monitor.Enter(l = _queue, ref lockTaken);
                     // Wait releases the lock until ChangeHandler pulses; a change queued while the
                     // loop drained is taken without waiting.
                     if (_queue.Count == 0)
                         Monitor.Wait(_queue);
-                }
-                finally
-                {
-                    if (lockTaken)
-                        Monitor.Exit(l);
                 }
 
                 while (null != (item = _queue.Top()))

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace SpiderSync {
     /// <summary>
@@ -9,10 +8,7 @@ namespace SpiderSync {
     /// </summary>
     class SyncQueue : List<SyncItem> {
         public new void Add (SyncItem item) {
-            bool lockTaken = false;
-            SyncQueue l = this;
-            try {
-                Monitor.Enter (l = this, ref lockTaken);
+            lock (this) {
                 if (item.action == SyncAction.resync) {
                     // A resync covers everything, so pending items are dropped.
                     Clear ();
@@ -27,9 +23,6 @@ namespace SpiderSync {
                 }
 
                 base.Add (item);
-            } finally {
-                if (lockTaken)
-                    Monitor.Exit (l);
             }
         }
 
@@ -38,14 +31,8 @@ namespace SpiderSync {
         }
 
         public SyncItem Top () {
-            bool lockTaken = false;
-            SyncQueue l = this;
-            try {
-                Monitor.Enter (l = this, ref lockTaken);
+            lock (this) {
                 return deQueue ();
-            } finally {
-                if (lockTaken)
-                    Monitor.Exit (l);
             }
         }
 
@@ -63,34 +50,22 @@ namespace SpiderSync {
         }
 
         protected void RemoveEquals (SyncItem itemToRemove) {
-            bool lockTaken = false;
-            SyncQueue l = this;
-            try {
-                Monitor.Enter (l = this, ref lockTaken);
+            lock (this) {
                 // The backward scan stops at the newest rename, since items before it refer to
                 // paths as they were before that rename.
                 for (int i = Count - 1; i >= 0 && base[i].action != SyncAction.rename; i--) {
                     if (base[i] == itemToRemove)
                         RemoveAt (i);
                 }
-            } finally {
-                if (lockTaken)
-                    Monitor.Exit (l);
             }
         }
 
         protected void RemoveWithPath (string pathToRemove) {
-            bool lockTaken = false;
-            SyncQueue l = this;
-            try {
-                Monitor.Enter (l = this, ref lockTaken);
+            lock (this) {
                 for (int i = Count - 1; i >= 0 && base[i].action != SyncAction.rename; i--) {
                     if (base[i].path == pathToRemove)
                         RemoveAt (i);
                 }
-            } finally {
-                if (lockTaken)
-                    Monitor.Exit (l);
             }
         }
     }
